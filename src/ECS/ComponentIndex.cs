@@ -1,0 +1,15 @@
+namespace DroneDepot.ECS
+{
+    /// <summary>
+    /// Position of a component in its pool.
+    /// </summary>
+    public struct ComponentIndex<T>
+    {
+        public int value;
+
+        public ComponentIndex(int value)
+        {
+            this.value = value;
+        }
+    }
+}
