@@ -155,13 +155,14 @@ namespace DroneDepot
                 if (distance > distances[node])
                     continue;
 
+                var here = Position(node);
                 foreach (var road in roads)
                 {
                     var next = road.nodeA == node ? road.nodeB : road.nodeB == node ? road.nodeA : Entity.Null;
                     if (next == Entity.Null)
                         continue;
 
-                    var nextDistance = distance + math.distance(Position(node), Position(next));
+                    var nextDistance = distance + math.distance(here, Position(next));
 
                     if (!distances.TryGetValue(next, out var known) || nextDistance < known)
                     {

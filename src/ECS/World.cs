@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace DroneDepot.ECS
 {
     /// <summary>
@@ -9,18 +7,18 @@ namespace DroneDepot.ECS
     public class World
     {
         int lastId;
-        readonly HashSet<Entity> entities = new HashSet<Entity>();
 
         public Entity CreateEntity()
         {
-            var entity = new Entity(++lastId);
-            entities.Add(entity);
-            return entity;
+            return new Entity(++lastId);
         }
 
+        /// <summary>
+        /// An entity is only its id; its components live in the pools and go with them, and its
+        /// id is never handed out again, so nothing is left here to free.
+        /// </summary>
         public void DestroyEntity(Entity entity)
         {
-            entities.Remove(entity);
         }
     }
 }
