@@ -423,17 +423,18 @@ namespace DroneDepot
                 var count = blimpListPool_p.GetListLength(listIndex);
                 var blimpComps = blimpPool.GetComponents();
 
-                // Preference order: first a blimp parked at home with nothing loaded, then any
-                // blimp at home, and finally the first blimp in the list regardless of state.
+                // Preference order: first a blimp parked at home with nothing loaded that is not
+                // loading, then a blimp flying back, and finally the first blimp in the list
+                // regardless of state.
                 for (int i = 0; i < count; ++i)
                 {
                     var e = blimpListPool_p.Read(listIndex, i).entity;
                     var blimp_index = blimpPool.GetIndices().Read(e);
                     var blimp = blimpComps.Read(blimp_index);
 
-                    // outgoing == 0 is a blimp returning or idle, as set after unloading in
-                    // DoDroneUpdate, so removing it loses no cargo.
-                    if (blimp.outgoing == 0 && blimp.loadedDeliveries == 0)
+                    // outgoing > 0 with nothing loaded is a blimp parked at home, as set on
+                    // arriving home in DoDroneUpdate, so removing it loses no cargo.
+                    if (blimp.outgoing > 0 && blimp.loadedDeliveries == 0 && e != routeComp.loadingBlimp)
                     {
                         blimpListPool_p.RemoveElement(listIndex, i);
                         blimpPool.DestroyComponent(e);
@@ -468,6 +469,13 @@ namespace DroneDepot
                 meshPoolBlimps.DestroyComponent(entity);
                 trajectoryPool.DestroyComponent(entity);
                 positionPool.DestroyComponent(entity);
+
+                // A removed loading blimp leaves the loading to the next blimp that comes home.
+                if (entity == routeComp.loadingBlimp)
+                {
+                    routeComp.loadingBlimp = Entity.Null;
+                    route_p.Write(routeIndex, routeComp);
+                }
             }
         }
 
@@ -670,8 +678,8 @@ namespace DroneDepot
 
             var research_progress = 0f;
 
-            // If researching is not 0 to 5, progress stays 0 even though isResearching is always
-            // reported true.
+            // If researching is not 0 to 5, nothing is researched: progress stays 0 and
+            // isResearching is false.
             switch (playerCompany.researching)
             {
                 case 0:
@@ -702,7 +710,7 @@ namespace DroneDepot
             header = new CityHeaderData
             {
                 money = (int)playerCompany.money,
-                isResearching = true,
+                isResearching = playerCompany.researching <= 5,
                 profitPerSec = profit - upkeep,
                 dronesPerSec = drones,
                 researchPerSec = research_ps,
@@ -1012,10 +1020,9 @@ namespace DroneDepot
             foreach (var depotComponent_index in depotPool)
             {
                 var depotComponent = proto_depotComponent.Read(depotComponent_index);
-                // Company data comes from the player for every depot but is written back to each
-                // depot's actual owner at the end, so depots of other companies are computed with
-                // the player's levels.
-                var company = proto_companyComponent.Read(company_index);
+                // Company data comes from the depot's owner and is written back to it at the end;
+                // a depot nobody owns is computed with the player's levels.
+                var company = proto_companyComponent.Read(companyPool.GetIndices().HasComponent(depotComponent.owner) ? companyPool.GetIndices().Read(depotComponent.owner) : company_index);
                 var entity = depotPool.GetEntities().Read(depotComponent_index);
                 var positionComponent_index = levelIndex.Read(entity);
                 var positionComponent = proto_levelComponent.Read(positionComponent_index);
@@ -1126,7 +1133,13 @@ namespace DroneDepot
                     // has a loading blimp, cycling round-robin from loadingRoute.
                     while (depotComponent.blimpSpawns > 1)
                     {
+                        // A route removed since the last load can leave loadingRoute past the end of
+                        // the list.
+                        if (depotComponent.loadingRoute >= proto_routeElement.GetListLength(routeElementList_index))
+                            depotComponent.loadingRoute = 0;
+
                         var startRoute = depotComponent.loadingRoute;
+                        var spawns = depotComponent.blimpSpawns;
 
                         do
                         {
@@ -1203,14 +1216,21 @@ namespace DroneDepot
                             }
                         } while (depotComponent.loadingRoute != startRoute);
 
-                        // Reached only after a full cycle without loading, or by chance landing
-                        // back on the start route after loading, which also clears the remainder.
-                        if (depotComponent.loadingRoute == startRoute)
+                        // A full cycle that loaded nothing drops the remainder.
+                        if (depotComponent.blimpSpawns == spawns)
                         {
                             depotComponent.blimpSpawns = 0;
                         }
                     }
                 }
+
+                // With no road node within drone range no drone can be sent, so the output is
+                // dropped.
+                var roadInRange = false;
+                foreach (var nearRoad in roadPool.GetComponents())
+                    roadInRange |= math.distance(positionComponent.position, positionPool.GetComponents().Read(positionPool.GetIndices().Read(nearRoad.nodeA)).position) <= gameplayVariables.baseDroneRange + company.droneRangeLevel * gameplayVariables.droneRangePerLevel;
+
+                if (!roadInRange) depotComponent.droneSpawns = 0;
 
                 // Spawns one drone per whole unit; the fractional part carries over to later
                 // ticks.
@@ -1225,8 +1245,8 @@ namespace DroneDepot
                     Entity road;
                     float dist;
 
-                    // Picks random roads until one lies within drone range. This never ends if no
-                    // road node is in range.
+                    // Picks random roads until one lies within drone range; one does, as checked
+                    // above.
                     do
                     {
                         var roadIndex = new ComponentIndex<RoadComponent>(random.NextInt(roadPool.GetComponents().Length));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using DroneDepot.ECS;
 using Xunit;
 
@@ -39,6 +40,14 @@ namespace DroneDepot.Tests
             game.Depots.BuyDepot(Other, game.manager.player);
             Assert.False(game.Data()[Other].isOwned);
             Assert.Equal(499, game.Money);
+
+            // Another company's depot is run on that company's own money and levels.
+            var rival = game.Pool<World>("world").CreateEntity();
+            var companies = game.Pool<ComponentPool<CompanyComponent>>("companyPool");
+            companies.CreateComponent(new CompanyComponent { money = 1000 }, rival);
+            game.Depots.BuyDepot(Other, rival);
+            game.Run(1);
+            Assert.Equal(500 - 0.05f, companies.GetComponents().Read(companies.GetIndices().Read(rival)).money, 0.01f);
         }
 
         [Fact]
@@ -112,13 +121,32 @@ namespace DroneDepot.Tests
             Assert.Equal(3, game.Data()[Player].routes[0].numBlimps);
             Assert.Equal(1500 - 3 * 200, game.Money);
 
+            game.Depots.BuildDPS(Player);
+            game.Depots.BuildBPS(Player);
             game.Depots.RemoveBlimp((int)route.id);
             game.Depots.RemoveBlimp((int)route.id);
             Assert.Equal(1, game.Data()[Player].routes[0].numBlimps);
+            // The blimp left is the one that loads.
+            game.Run(3);
+            Assert.True(game.Data()[Player].routes[0].currentlyLoaded > 0);
             game.Depots.RemoveBlimp((int)route.id);
             Assert.Empty(game.Data()[Player].routes);
             Assert.Equal(0, game.Pool<ComponentPool<BlimpComponent>>("blimpPool").Length);
             Assert.Equal(0, game.Pool<ComponentPool<RouteComponent>>("routePool").Length);
+
+            // A route goes while the other one's blimp is away: the loading round finds nothing to load
+            // and the game goes on.
+            var second = new Game(v => v.baseBlimpCapacity = 1);
+            second.Depots.BuyDepot(ForSale, second.manager.player);
+            second.Depots.BuyDepot(Other, second.manager.player);
+            second.Depots.BuildDPS(Player);
+            second.Depots.BuildBPS(Player);
+            second.Depots.AddRoute(Player, ForSale);
+            second.Run(2);
+            second.Depots.AddRoute(Player, Other);
+            second.Run(1.5f);
+            second.Depots.RemoveBlimp((int)second.Data()[Player].routes[0].id);
+            Assert.True(Task.Run(() => second.Run(2)).Wait(5000));
         }
 
         [Fact]
@@ -276,6 +304,14 @@ namespace DroneDepot.Tests
 
             Assert.Equal(new[] { (0f, 100f), (100f, 0f) }, places.OrderBy(p => p));
             Assert.Equal(2000 - 100 - 60 * (0.05f + 0.1f) + deliveries.Count, game.Money, 0.01f);
+
+            // With no road node left in range, no drone is sent and the game goes on.
+            cut.Clear();
+            foreach (var index in roads)
+                if (Unity.Mathematics.math.distance(game.Position(roads.GetComponents().Read(index).nodeA), game.Position(home)) <= 100)
+                    cut.Add(roads.GetEntities().Read(index));
+            cut.ForEach(roads.DestroyComponent);
+            Assert.True(Task.Run(() => game.Run(2)).Wait(5000));
         }
     }
 }
