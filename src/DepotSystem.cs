@@ -1225,12 +1225,15 @@ namespace DroneDepot
                 }
 
                 // With no road node within drone range no drone can be sent, so the output is
-                // dropped.
-                var roadInRange = false;
-                foreach (var nearRoad in roadPool.GetComponents())
-                    roadInRange |= math.distance(positionComponent.position, positionPool.GetComponents().Read(positionPool.GetIndices().Read(nearRoad.nodeA)).position) <= gameplayVariables.baseDroneRange + company.droneRangeLevel * gameplayVariables.droneRangePerLevel;
+                // dropped. Looked for only when a drone is due, not every tick.
+                if (depotComponent.droneSpawns > 1)
+                {
+                    var roadInRange = false;
+                    foreach (var nearRoad in roadPool.GetComponents())
+                        roadInRange |= math.distance(positionComponent.position, positionPool.GetComponents().Read(positionPool.GetIndices().Read(nearRoad.nodeA)).position) <= gameplayVariables.baseDroneRange + company.droneRangeLevel * gameplayVariables.droneRangePerLevel;
 
-                if (!roadInRange) depotComponent.droneSpawns = 0;
+                    if (!roadInRange) depotComponent.droneSpawns = 0;
+                }
 
                 // Spawns one drone per whole unit; the fractional part carries over to later
                 // ticks.
