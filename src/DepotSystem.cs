@@ -1230,7 +1230,13 @@ namespace DroneDepot
                 {
                     var roadInRange = false;
                     foreach (var nearRoad in roadPool.GetComponents())
-                        roadInRange |= math.distance(positionComponent.position, positionPool.GetComponents().Read(positionPool.GetIndices().Read(nearRoad.nodeA)).position) <= gameplayVariables.baseDroneRange + company.droneRangeLevel * gameplayVariables.droneRangePerLevel;
+                    {
+                        if (math.distance(positionComponent.position, positionPool.GetComponents().Read(positionPool.GetIndices().Read(nearRoad.nodeA)).position) <= gameplayVariables.baseDroneRange + company.droneRangeLevel * gameplayVariables.droneRangePerLevel)
+                        {
+                            roadInRange = true;
+                            break;
+                        }
+                    }
 
                     if (!roadInRange) depotComponent.droneSpawns = 0;
                 }
