@@ -1000,32 +1000,32 @@ namespace DroneDepot
             var dt = currentTime - lastTime;
             lastTime = currentTime;
 
-            var proto_depotComponent = depotPool.GetComponents();
-            var proto_companyComponent = companyPool.GetComponents();
-            var proto_levelComponent = positionPool.GetComponents();
-            var proto_blimpComponent = blimpPool.GetComponents();
-            var proto_routeComponent = routePool.GetComponents();
-            var proto_blimpElement = blimpListPool.GetComponents();
-            var proto_routeElement = routeListPool.GetComponents();
-            var proto_squareElement = squareListPool.GetComponents();
+            var p_depots = depotPool.GetComponents();
+            var p_company = companyPool.GetComponents();
+            var p_positions = positionPool.GetComponents();
+            var p_blimps = blimpPool.GetComponents();
+            var p_routes = routePool.GetComponents();
+            var p_blimpList = blimpListPool.GetComponents();
+            var p_routeList = routeListPool.GetComponents();
+            var p_squareList = squareListPool.GetComponents();
 
             var company_index = companyPool.GetIndices().Read(player);
-            var levelIndex = positionPool.GetIndices();
+            var positionIndex = positionPool.GetIndices();
             var blimpIndex = blimpPool.GetIndices();
             var blimpListIndex = blimpListPool.GetIndices();
             var routeListIndex = routeListPool.GetIndices();
             var squareListIndex = squareListPool.GetIndices();
-            var routComponentIndex = routePool.GetIndices();
+            var routeComponentIndex = routePool.GetIndices();
 
             foreach (var depotComponent_index in depotPool)
             {
-                var depotComponent = proto_depotComponent.Read(depotComponent_index);
+                var depotComponent = p_depots.Read(depotComponent_index);
                 // Company data comes from the depot's owner and is written back to it at the end;
                 // a depot nobody owns is computed with the player's levels.
-                var company = proto_companyComponent.Read(companyPool.GetIndices().HasComponent(depotComponent.owner) ? companyPool.GetIndices().Read(depotComponent.owner) : company_index);
+                var company = p_company.Read(companyPool.GetIndices().HasComponent(depotComponent.owner) ? companyPool.GetIndices().Read(depotComponent.owner) : company_index);
                 var entity = depotPool.GetEntities().Read(depotComponent_index);
-                var positionComponent_index = levelIndex.Read(entity);
-                var positionComponent = proto_levelComponent.Read(positionComponent_index);
+                var positionComponent_index = positionIndex.Read(entity);
+                var positionComponent = p_positions.Read(positionComponent_index);
 
                 var routeElementList_index = routeListIndex.Read(entity);
                 var squareElementList_index = squareListIndex.Read(entity);
@@ -1038,17 +1038,17 @@ namespace DroneDepot
                 depotComponent.upkeep = gameplayVariables.depotUpkeep;
 
                 // Upkeep for blimps
-                for (int i = 0; i < proto_routeElement.GetListLength(routeElementList_index); ++i)
+                for (int i = 0; i < p_routeList.GetListLength(routeElementList_index); ++i)
                 {
-                    var route = proto_routeElement.Read(routeElementList_index, i).entity;
+                    var route = p_routeList.Read(routeElementList_index, i).entity;
                     var blimpList_index = blimpListIndex.Read(route);
-                    depotComponent.upkeep += proto_blimpElement.GetListLength(blimpList_index) * gameplayVariables.blimpUpkeep;
+                    depotComponent.upkeep += p_blimpList.GetListLength(blimpList_index) * gameplayVariables.blimpUpkeep;
                 }
 
                 // Production
-                for (int i = 0; i < proto_squareElement.GetListLength(squareElementList_index); ++i)
+                for (int i = 0; i < p_squareList.GetListLength(squareElementList_index); ++i)
                 {
-                    var square = proto_squareElement.Read(squareElementList_index, i);
+                    var square = p_squareList.Read(squareElementList_index, i);
 
                     switch (square.type)
                     {
@@ -1125,7 +1125,7 @@ namespace DroneDepot
 
                 company.money -= upkeep_g;
 
-                if (proto_routeElement.GetListLength(routeElementList_index) > 0)
+                if (p_routeList.GetListLength(routeElementList_index) > 0)
                 {
                     depotComponent.blimpSpawns += depotComponent.bps * dt;
 
@@ -1135,7 +1135,7 @@ namespace DroneDepot
                     {
                         // A route removed since the last load can leave loadingRoute past the end of
                         // the list.
-                        if (depotComponent.loadingRoute >= proto_routeElement.GetListLength(routeElementList_index))
+                        if (depotComponent.loadingRoute >= p_routeList.GetListLength(routeElementList_index))
                             depotComponent.loadingRoute = 0;
 
                         var startRoute = depotComponent.loadingRoute;
@@ -1145,72 +1145,72 @@ namespace DroneDepot
                         {
                             depotComponent.loadingRoute += 1;
 
-                            if (depotComponent.loadingRoute >= proto_routeElement.GetListLength(routeElementList_index))
+                            if (depotComponent.loadingRoute >= p_routeList.GetListLength(routeElementList_index))
                                 depotComponent.loadingRoute = 0;
 
-                            var route = proto_routeElement.Read(routeElementList_index, depotComponent.loadingRoute).entity;
-                            var route_index = routComponentIndex.Read(route);
-                            var proto_route = proto_routeComponent.Read(route_index);
+                            var route = p_routeList.Read(routeElementList_index, depotComponent.loadingRoute).entity;
+                            var route_index = routeComponentIndex.Read(route);
+                            var routeComp = p_routes.Read(route_index);
 
                             // Routes whose blimps are all away are skipped; if a full cycle finds
                             // none, the leftover output is dropped below.
-                            if (proto_route.loadingBlimp != Entity.Null)
+                            if (routeComp.loadingBlimp != Entity.Null)
                             {
-                                var blimp_index = blimpIndex.Read(proto_route.loadingBlimp);
-                                var proto_blimp = proto_blimpComponent.Read(blimp_index);
+                                var blimp_index = blimpIndex.Read(routeComp.loadingBlimp);
+                                var blimp = p_blimps.Read(blimp_index);
 
                                 depotComponent.blimpSpawns -= 1;
-                                proto_blimp.loadedDeliveries += 1;
+                                blimp.loadedDeliveries += 1;
 
                                 // A full blimp departs; the route then looks for another blimp at
                                 // home that is empty.
-                                if (proto_blimp.loadedDeliveries >= company.blimpCapacityLevel * gameplayVariables.blimpCapacityPerLevel + gameplayVariables.baseBlimpCapacity)
+                                if (blimp.loadedDeliveries >= company.blimpCapacityLevel * gameplayVariables.blimpCapacityPerLevel + gameplayVariables.baseBlimpCapacity)
                                 {
-                                    proto_blimp.outgoing = 1;
-                                    proto_blimpComponent.Write(blimp_index, proto_blimp);
-                                    var home = proto_route.home;
+                                    blimp.outgoing = 1;
+                                    p_blimps.Write(blimp_index, blimp);
+                                    var home = routeComp.home;
 
                                     var index = positionPool.GetIndices().Read(home);
-                                    var index2 = positionPool.GetIndices().Read(proto_route.destination);
+                                    var index2 = positionPool.GetIndices().Read(routeComp.destination);
                                     var p0 = positionPool.GetComponents().Read(index);
                                     var p1 = positionPool.GetComponents().Read(index2);
                                     var tmp = new TrajectoryComponent
                                     {
                                         start = new float4(p0.position.x, p0.position.y, p0.position.z, currentTime),
-                                        end = new float4(p1.position.x, p1.position.y, p1.position.z, currentTime + proto_route.distance / gameplayVariables.blimpSpeed)
+                                        end = new float4(p1.position.x, p1.position.y, p1.position.z, currentTime + routeComp.distance / gameplayVariables.blimpSpeed)
                                     };
 
-                                    var tmpind = trajectoryPool.GetIndices().Read(proto_route.loadingBlimp);
+                                    var tmpind = trajectoryPool.GetIndices().Read(routeComp.loadingBlimp);
                                     var tmpcomp = trajectoryPool.GetComponents();
                                     tmpcomp.Write(tmpind, tmp);
 
-                                    ScheduleDroneUpdate(proto_route.loadingBlimp, tmp.end.w);
+                                    ScheduleDroneUpdate(routeComp.loadingBlimp, tmp.end.w);
 
                                     // Find a new blimp on this route with no deliveries loaded
-                                    proto_route.loadingBlimp = Entity.Null;
+                                    routeComp.loadingBlimp = Entity.Null;
 
                                     var blimpList_index = blimpListIndex.Read(route);
 
-                                    for (int blim = 0; blim < proto_blimpElement.GetListLength(blimpList_index); ++blim)
+                                    for (int blim = 0; blim < p_blimpList.GetListLength(blimpList_index); ++blim)
                                     {
-                                        var ent = proto_blimpElement.Read(blimpList_index, blim).entity;
-                                        var blob = proto_blimpComponent.Read(blimpIndex.Read(ent));
+                                        var ent = p_blimpList.Read(blimpList_index, blim).entity;
+                                        var candidate = p_blimps.Read(blimpIndex.Read(ent));
 
                                         // outgoing > 0 with nothing loaded is a blimp parked at
                                         // home after returning.
-                                        if (blob.outgoing > 0 && blob.loadedDeliveries == 0)
+                                        if (candidate.outgoing > 0 && candidate.loadedDeliveries == 0)
                                         {
-                                            proto_route.loadingBlimp = ent;
+                                            routeComp.loadingBlimp = ent;
                                             break;
                                         }
                                     }
 
                                     // Save the route back to the array
-                                    proto_routeComponent.Write(route_index, proto_route);
+                                    p_routes.Write(route_index, routeComp);
                                     break;
                                 } else
                                 {
-                                    proto_blimpComponent.Write(blimp_index, proto_blimp);
+                                    p_blimps.Write(blimp_index, blimp);
                                     break;
                                 }
                             }
@@ -1382,7 +1382,7 @@ namespace DroneDepot
                 if (companyPool.GetIndices().HasComponent(depotComponent.owner))
                 {
                     var companyComponent_index = companyPool.GetIndices().Read(depotComponent.owner);
-                    proto_companyComponent.Write(companyComponent_index, company);
+                    p_company.Write(companyComponent_index, company);
                 }
 
                 depotPool.GetComponents().Write(depotComponent_index, depotComponent);
