@@ -762,30 +762,30 @@ namespace DroneDepot
 
                 depotData[depot_index.value].squares = new SquareData[count];
 
-                for (int i = 0, j = 0; i < count; ++i, ++j)
+                for (int i = 0; i < count; ++i)
                 {
                     var square = p_squareList.Read(squareListInd, i);
                     // Square ids use depot * 128 + square, the encoding UpgradeSquare decodes.
                     depotData[depot_index.value].squares[i].id = (uint)(depot_index.value * 128 + i);
-                    depotData[depot_index.value].squares[j].type = square.type;
+                    depotData[depot_index.value].squares[i].type = square.type;
 
                     switch (square.type)
                     {
                         case SquareType.Dps:
                         {
-                            depotData[depot_index.value].squares[j].power = gameplayVariables.baseDPS + square.level * gameplayVariables.DPSPerLevel;
+                            depotData[depot_index.value].squares[i].power = gameplayVariables.baseDPS + square.level * gameplayVariables.DPSPerLevel;
                             break;
                         }
 
                         case SquareType.BlimpDps:
                         {
-                            depotData[depot_index.value].squares[j].power = gameplayVariables.baseBlimpDPS + square.level * gameplayVariables.BlimpDPSPerLevel;
+                            depotData[depot_index.value].squares[i].power = gameplayVariables.baseBlimpDPS + square.level * gameplayVariables.BlimpDPSPerLevel;
                             break;
                         }
 
                         case SquareType.Research:
                         {
-                            depotData[depot_index.value].squares[j].power = gameplayVariables.baseResearchSpeed + square.level * gameplayVariables.researchSpeedPerLevel;
+                            depotData[depot_index.value].squares[i].power = gameplayVariables.baseResearchSpeed + square.level * gameplayVariables.researchSpeedPerLevel;
                             break;
                         }
                     }
@@ -954,13 +954,12 @@ namespace DroneDepot
                         trajectory.start = tmp;
 
                         var destIndex = depotPool.GetIndices().Read(route.destination);
-                        var depotData = depotPool.GetComponents();
-                        var depot = depotData.Read(destIndex);
+                        var p_depots = depotPool.GetComponents();
+                        var depot = p_depots.Read(destIndex);
                         // Delivered cargo adds to the destination's stock, which drives its drones
                         // when it has no suppliers.
                         depot.availableDeliveries += blimp.loadedDeliveries;
 
-                        var p_depots = depotPool.GetComponents();
                         p_depots.Write(destIndex, depot);
 
                         blimp.loadedDeliveries = 0;
@@ -1174,17 +1173,16 @@ namespace DroneDepot
                                     var index2 = positionPool.GetIndices().Read(routeComp.destination);
                                     var p0 = positionPool.GetComponents().Read(index);
                                     var p1 = positionPool.GetComponents().Read(index2);
-                                    var tmp = new TrajectoryComponent
+                                    var trajectory = new TrajectoryComponent
                                     {
                                         start = new float4(p0.position.x, p0.position.y, p0.position.z, currentTime),
                                         end = new float4(p1.position.x, p1.position.y, p1.position.z, currentTime + routeComp.distance / gameplayVariables.blimpSpeed)
                                     };
 
-                                    var tmpind = trajectoryPool.GetIndices().Read(routeComp.loadingBlimp);
-                                    var tmpcomp = trajectoryPool.GetComponents();
-                                    tmpcomp.Write(tmpind, tmp);
+                                    var trajectory_index = trajectoryPool.GetIndices().Read(routeComp.loadingBlimp);
+                                    trajectoryPool.GetComponents().Write(trajectory_index, trajectory);
 
-                                    ScheduleDroneUpdate(routeComp.loadingBlimp, tmp.end.w);
+                                    ScheduleDroneUpdate(routeComp.loadingBlimp, trajectory.end.w);
 
                                     // Find a new blimp on this route with no deliveries loaded
                                     routeComp.loadingBlimp = Entity.Null;
@@ -1260,9 +1258,7 @@ namespace DroneDepot
                     {
                         var roadIndex = new ComponentIndex<RoadComponent>(random.NextInt(roadPool.GetComponents().Length));
                         road = roadPool.GetComponents().Read(roadIndex).nodeA;
-                        var level = positionPool.GetIndices().Read(road);
-                        var distance = math.distance(positionComponent.position, positionPool.GetComponents().Read(level).position);
-                        dist = distance;
+                        dist = math.distance(positionComponent.position, positionPool.GetComponents().Read(positionPool.GetIndices().Read(road)).position);
                     } while (dist > (gameplayVariables.baseDroneRange + company.droneRangeLevel * gameplayVariables.droneRangePerLevel));
 
                     var droneComp = new DroneComponent
