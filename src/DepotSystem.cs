@@ -247,12 +247,12 @@ namespace DroneDepot
         public void BuildDPS(int id)
         {
             var p_depotList = squareListPool.GetComponents();
-            var p_depotIndex = depotPool.GetComponents();
+            var p_depots = depotPool.GetComponents();
             var depotIndex = new ComponentIndex<DepotComponent>(id);
             var p_company = companyPool.GetComponents();
             var indexList = new ComponentIndex<DepotSquareElement>(id);
 
-            var depot = p_depotIndex.Read(depotIndex);
+            var depot = p_depots.Read(depotIndex);
             var companyIndex = companyPool.GetIndices().Read(depot.owner);
             var company = p_company.Read(companyIndex);
 
@@ -273,7 +273,7 @@ namespace DroneDepot
                     }
                 }
                 // The depot component is not modified here; it is written back unchanged.
-                p_depotIndex.Write(depotIndex, depot);
+                p_depots.Write(depotIndex, depot);
             } else
             {
                 Debug.Log("Not enough money");
@@ -286,12 +286,12 @@ namespace DroneDepot
         public void BuildBPS(int id)
         {
             var p_depotList = squareListPool.GetComponents();
-            var p_depotIndex = depotPool.GetComponents();
+            var p_depots = depotPool.GetComponents();
             var depotIndex = new ComponentIndex<DepotComponent>(id);
             var p_company = companyPool.GetComponents();
             var indexList = new ComponentIndex<DepotSquareElement>(id);
 
-            var depot = p_depotIndex.Read(depotIndex);
+            var depot = p_depots.Read(depotIndex);
             var companyIndex = companyPool.GetIndices().Read(depot.owner);
             var company = p_company.Read(companyIndex);
 
@@ -309,7 +309,7 @@ namespace DroneDepot
                         break;
                     }
                 }
-                p_depotIndex.Write(depotIndex, depot);
+                p_depots.Write(depotIndex, depot);
             } else
             {
                 Debug.Log("Not enough money");
@@ -322,12 +322,12 @@ namespace DroneDepot
         public void BuildResearch(int id)
         {
             var p_depotList = squareListPool.GetComponents();
-            var p_depotIndex = depotPool.GetComponents();
+            var p_depots = depotPool.GetComponents();
             var depotIndex = new ComponentIndex<DepotComponent>(id);
             var p_company = companyPool.GetComponents();
             var indexList = new ComponentIndex<DepotSquareElement>(id);
 
-            var depot = p_depotIndex.Read(depotIndex);
+            var depot = p_depots.Read(depotIndex);
             var companyIndex = companyPool.GetIndices().Read(depot.owner);
             var company = p_company.Read(companyIndex);
 
@@ -344,7 +344,7 @@ namespace DroneDepot
                         break;
                     }
                 }
-                p_depotIndex.Write(depotIndex, depot);
+                p_depots.Write(depotIndex, depot);
             } else
             {
                 Debug.Log("Not enough money");
@@ -381,12 +381,12 @@ namespace DroneDepot
         /// </summary>
         public void RemoveBlimp(int route)
         {
-            var routeDest = new Entity(route);
-            var routeIndex = routePool.GetIndices().Read(routeDest);
+            var routeEntity = new Entity(route);
+            var routeIndex = routePool.GetIndices().Read(routeEntity);
             var route_p = routePool.GetComponents();
             var routeComp = route_p.Read(routeIndex);
 
-            var listIndex = blimpListPool.GetIndices().Read(routeDest);
+            var listIndex = blimpListPool.GetIndices().Read(routeEntity);
             var home_list = routeListPool.GetIndices().Read(routeComp.home);
             var blimpListPool_p = blimpListPool.GetComponents();
             var routeList_p = routeListPool.GetComponents();
@@ -397,7 +397,7 @@ namespace DroneDepot
             {
                 for (int i = 0; i < routeList_p.GetListLength(home_list); ++i)
                 {
-                    if (routeList_p.Read(home_list, i).entity == routeDest)
+                    if (routeList_p.Read(home_list, i).entity == routeEntity)
                     {
                         routeList_p.RemoveElement(home_list, i);
                         break;
@@ -412,12 +412,12 @@ namespace DroneDepot
                 trajectoryPool.DestroyComponent(removeEntity);
                 positionPool.DestroyComponent(removeEntity);
 
-                blimpListPool.DestroyListComponent(routeDest);
-                routePool.DestroyComponent(routeDest);
+                blimpListPool.DestroyListComponent(routeEntity);
+                routePool.DestroyComponent(routeEntity);
 
-                linePool.DestroyComponent(routeDest);
+                linePool.DestroyComponent(routeEntity);
 
-                world.DestroyEntity(routeDest);
+                world.DestroyEntity(routeEntity);
             } else
             {
                 var count = blimpListPool_p.GetListLength(listIndex);
@@ -578,12 +578,12 @@ namespace DroneDepot
         /// </summary>
         public void ChooseResearch(ushort id, Entity company)
         {
-            var comp = companyPool.GetComponents();
-            var comp_ind = companyPool.GetIndices().Read(company);
-            var compa = comp.Read(comp_ind);
+            var p_company = companyPool.GetComponents();
+            var companyIndex = companyPool.GetIndices().Read(company);
+            var companyComp = p_company.Read(companyIndex);
 
-            compa.researching = id;
-            comp.Write(comp_ind, compa);
+            companyComp.researching = id;
+            p_company.Write(companyIndex, companyComp);
         }
 
         /// <summary>
@@ -801,15 +801,15 @@ namespace DroneDepot
                 {
                     var route = routes.Read(routeListInd, i).entity;
                     var routeIndex = routePool.GetIndices().Read(route);
-                    var path = routePool.GetComponents().Read(routeIndex);
-                    var blimpListIndex = blimpPool.GetIndices();
+                    var routeComp = routePool.GetComponents().Read(routeIndex);
+                    var blimpIndex = blimpPool.GetIndices();
                     var loaded = 0f;
 
                     // The loading blimp may be Entity.Null or already destroyed, in which case
                     // zero is shown as loaded.
-                    if (blimpListIndex.HasComponent(path.loadingBlimp))
+                    if (blimpIndex.HasComponent(routeComp.loadingBlimp))
                     {
-                        var loadedBlimpIndex = blimpListIndex.Read(path.loadingBlimp);
+                        var loadedBlimpIndex = blimpIndex.Read(routeComp.loadingBlimp);
                         var loadedBlimp = blimpPool.GetComponents().Read(loadedBlimpIndex);
                         loaded = loadedBlimp.loadedDeliveries;
                     }
@@ -817,13 +817,13 @@ namespace DroneDepot
                     var blimpListInd = blimpListPool.GetIndices().Read(route);
 
                     depotData[depot_index.value].routes[i].id = (uint)routes.Read(routeListInd, i).entity.ID;
-                    depotData[depot_index.value].routes[i].destinationId = (uint)depotPool.GetIndices().Read(path.destination).value;
-                    depotData[depot_index.value].routes[i].destinationName = string.Format("Depot #{0}", depotPool.GetIndices().Read(path.destination).value);
+                    depotData[depot_index.value].routes[i].destinationId = (uint)depotPool.GetIndices().Read(routeComp.destination).value;
+                    depotData[depot_index.value].routes[i].destinationName = string.Format("Depot #{0}", depotPool.GetIndices().Read(routeComp.destination).value);
                     depotData[depot_index.value].routes[i].currentlyLoaded = loaded;
                     // Capacity uses the passed company's level for every depot, including ones it
                     // does not own.
                     depotData[depot_index.value].routes[i].maxCapacity = gameplayVariables.baseBlimpCapacity + playerCompany.blimpCapacityLevel * gameplayVariables.blimpCapacityPerLevel;
-                    depotData[depot_index.value].routes[i].distance = path.distance * 0.01f;
+                    depotData[depot_index.value].routes[i].distance = routeComp.distance * 0.01f;
                     depotData[depot_index.value].routes[i].numBlimps = blimpListPool.GetComponents().GetListLength(blimpListInd);
                 }
             }
