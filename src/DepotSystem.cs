@@ -1229,7 +1229,7 @@ namespace DroneDepot
                     var roadInRange = false;
                     foreach (var nearRoad in roadPool.GetComponents())
                     {
-                        if (math.distance(positionComponent.position, positionPool.GetComponents().Read(positionPool.GetIndices().Read(nearRoad.nodeA)).position) <= gameplayVariables.baseDroneRange + company.droneRangeLevel * gameplayVariables.droneRangePerLevel)
+                        if (math.distance(positionComponent.position, p_positions.Read(positionIndex.Read(nearRoad.nodeA)).position) <= gameplayVariables.baseDroneRange + company.droneRangeLevel * gameplayVariables.droneRangePerLevel)
                         {
                             roadInRange = true;
                             break;
@@ -1258,7 +1258,7 @@ namespace DroneDepot
                     {
                         var roadIndex = new ComponentIndex<RoadComponent>(random.NextInt(roadPool.GetComponents().Length));
                         road = roadPool.GetComponents().Read(roadIndex).nodeA;
-                        dist = math.distance(positionComponent.position, positionPool.GetComponents().Read(positionPool.GetIndices().Read(road)).position);
+                        dist = math.distance(positionComponent.position, p_positions.Read(positionIndex.Read(road)).position);
                     } while (dist > (gameplayVariables.baseDroneRange + company.droneRangeLevel * gameplayVariables.droneRangePerLevel));
 
                     var droneComp = new DroneComponent
